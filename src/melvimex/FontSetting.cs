@@ -79,11 +79,12 @@ namespace melvimex {
         // ドローイングコンテクストのリストに戻す
         // フォントは削除しない（SetFontで新しいのに切り替えてしまう）
         public unsafe bool End() {
-            // End does nothing unless Begin succeeded. is_begin stays true afterwards, so IsValid
-            // keeps reporting true.
+            // End does nothing unless Begin succeeded, and clears is_begin so that IsValid reports
+            // false and a second End selects nothing.
             if (!is_begin) { return false; }
 
             Module1.fh(hdc, (void*)old_font);
+            is_begin = false;
 
             return true;
         }
@@ -106,9 +107,10 @@ namespace melvimex {
 
         // コピー代入演算子
         public virtual unsafe FontSetting op_Assign(FontSetting f_) {
-            // The device context and the saved font handle are shared with f_, not duplicated. The
-            // name and size are not copied.
+            // The device context and the saved font handle are shared with f_, not duplicated.
             this.font = (System.Drawing.Font)f_.font.Clone();
+            this.name = f_.name;
+            this.size = f_.size;
             this.is_begin = f_.is_begin;
             this.hdc = f_.hdc;
             this.old_font = f_.old_font;

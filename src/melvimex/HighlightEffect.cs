@@ -388,6 +388,33 @@ namespace melvimex {
             return true;
         }
 
+        // InstanceResourceを作る
+        //
+        // 頂点はスレッドで作り、isResourceReadyで受け取る
+        //
+        public sealed override unsafe void OnCreateInstanceResource(DrawSchedule schd, AudioSetting setting) {
+            mLock = new object();
+            mTextureBuffer = (PixelBuffer*)Module1.mv(sizeof(PixelBuffer));
+            mFirstDraw = false;
+
+            var arg = new PendingResource();
+            arg.isEnabled = true;
+            arg.width = SourceElement.Width;
+            arg.height = SourceElement.Height;
+            arg.property = mProperty;
+            // isResourceReady waits until the thread has built the vertices and cleared this.
+            arg.isFailed = true;
+            mResourceThreadArgument = arg;
+            this.InstanceResourceState = ResourceState.Creating;
+            ThreadPool.QueueUserWorkItem(new WaitCallback(create_resource_thread_func), arg);
+
+            // The final render draws on the caller's thread at full size; a preview draws ahead
+            // on the background task.
+            if (!schd.isStrictMode) {
+                startClairvoyantTask();
+            }
+        }
+
         // InstanceResourceをクリアーする
         public sealed override void OnClearInstanceResource() {
             clearResourceCore();

@@ -6,7 +6,6 @@ namespace melvimex
     using System.Windows.Media;
     using System.Windows.Media.Imaging;
     using System.Drawing;
-    using PropertyTools.DataAnnotations;
     using System.Reflection;
     using System.Xml.Serialization;
     using System.Runtime.InteropServices;

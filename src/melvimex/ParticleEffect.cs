@@ -2,12 +2,6 @@
 
 using System.Drawing.Drawing2D;
 
-using EffectSdk;
-using utilities;
-
-using Vector = EffectSdk.Vector;
-using DocCore = melvimex.DocCore;
-
 #endregion
 
 namespace melvimex
@@ -16,10 +10,14 @@ namespace melvimex
     [EffectElementCategoryAttribute(EffectElementCategoryKey.None)]
     public sealed partial class ParticleEffect : ParticleEffectElement
     {
-        /// <summary>
-        /// Holds this element's resource data; nothing in this part of the class assigns or reads
-        /// it.
-        /// </summary>
-        private ParticleEffectElementResource effectResource;
+    }
+}
+
+namespace melvimex
+{
+    public static class ParticlePropertySetting
+    {
+        public static string TextTitle { get { return MessageTable.get("textParticleTitle"); } }
+        public const string CharCode = "DravoNia.Particle";
     }
 }

@@ -334,3 +334,13 @@ namespace melvimex
 
 	}
 }
+
+namespace melvimex
+{
+	//! @brief The capture source's shared resource: the host's YUY2 shader and its mask texture.
+	public sealed class SourceCaptorResource : PluginResource
+	{
+		public readonly PixelShader YUY2ToRGBPixelShader = Engine.resource.psYUY2toRGB;
+		public readonly StaticTexture MaskTexture = Engine.resource.psYUY2toRGBMask;
+	}
+}

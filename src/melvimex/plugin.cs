@@ -280,6 +280,165 @@ namespace melvimex
 		#region FileSourceElement override
 
 		/// <summary>
+		/// Opens the file through the player only to read its size, rate, length, interlace and
+		/// audio; the player that draws is built by OnCreateInstanceResource.
+		/// </summary>
+		public sealed override void initMediaInfo(bool force_init)
+		{
+			if (!force_init && m_grabInfo != null)
+			{
+				return;
+			}
+
+			using (DShowPlayer player = new DShowPlayer(fileUri, m_UseIntegratedCodec))
+			{
+				GrabInfo						info = player.grabInfo;
+
+				m_grabInfo = info;
+				hasVisual = info.Width > 0 && info.Height > 0;
+				hasAudio = info.HasAudio;
+				Width = info.Width;
+				Height = info.Height;
+				Duration = info.Duration;
+				if (info.FrameRate > 0)
+				{
+					FrameRate = info.FrameRate;
+				}
+				setInPoint(0);
+				setOutPoint(Duration);
+			}
+		}
+
+		/// <summary>
+		/// The player, vertex and textures are built on a thread-pool worker; isResourceReady adopts
+		/// them once the worker is done.
+		/// </summary>
+		public sealed override void OnCreateInstanceResource(DrawSchedule schd, AudioSetting setting)
+		{
+			DeferredState						state = new DeferredState();
+
+			state.UseIntegratedCodecOverride = m_UseIntegratedCodec;
+			state.HasPendingWork = true;
+			m_instanceHelper = state;
+
+			// Checked in when the load is queued: deinitDecoder checks out a queued load too.
+			if (hasVisual)
+			{
+				PerformanceManager.checkInVideo(performanceKeyObject);
+			}
+			this.InstanceResourceState = ResourceState.LoadingQueued;
+			System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(createDecoder), state);
+		}
+
+		private void createDecoder(object arg)
+		{
+			DeferredState						state = (DeferredState)arg;
+
+			try
+			{
+				DShowPlayer						player = new DShowPlayer(fileUri, state.UseIntegratedCodecOverride);
+				state.Player = player;
+				state.MediaInfo = player.grabInfo;
+
+				int								width = player.Width;
+				int								height = player.Height;
+				if (width > 0 && height > 0)
+				{
+					state.VertexBuffer = Drawing.CreateRectVertex(1, width, height, false);
+					if (player.isDXVAMode)
+					{
+						state.OutputTarget = new TargetTexture(width, height, width, height, ColorFmt.A8R8G8B8);
+					}
+					else if (player.mediaFormat == ColorFmt.YV12 || player.mediaFormat == ColorFmt.IYUV)
+					{
+						state.YvTextures = new PlanerYUVTextureSetYV(width, height);
+						if (isInterlacedOutput)
+						{
+							state.FieldTextureA = new StaticTexture(width, height / 2, ColorFmt.L8);
+							state.FieldTextureB = new StaticTexture(width / 2, height / 2, ColorFmt.A8L8);
+						}
+					}
+					else if (player.mediaFormat == ColorFmt.NV12)
+					{
+						state.NvTextures = new PlanerYUVTextureSetNV(width, height);
+					}
+					else
+					{
+						state.DynamicFrame = new DynamicTexture(width, height, player.mediaFormat);
+					}
+				}
+			}
+			catch (Exception e)
+			{
+				state.Error = e;
+			}
+
+			state.HasPendingWork = false;
+			if (state.IsCancelled)
+			{
+				releaseDeferred(state);
+			}
+		}
+
+		/// <summary>
+		/// Hands what a load built, and nobody adopted, to deleteObj.
+		/// </summary>
+		private static void releaseDeferred(DeferredState state)
+		{
+			ReleaseBundle						bundle = new ReleaseBundle();
+			bundle.Player = state.Player;
+			bundle.VertexBuffer = state.VertexBuffer;
+			bundle.DynamicFrame = state.DynamicFrame;
+			bundle.OutputTarget = state.OutputTarget;
+			bundle.YvTextures = state.YvTextures;
+			bundle.NvTextures = state.NvTextures;
+			bundle.FieldTextureA = state.FieldTextureA;
+			bundle.FieldTextureB = state.FieldTextureB;
+			deleteObj(bundle);
+		}
+
+		//
+		// Resourceの作成状況を見て、作成し終わったら次の状態に遷移させる。
+		//
+		[return: MarshalAs(UnmanagedType.U1)]
+		public sealed override bool isResourceReady(DrawSchedule schd)
+		{
+			if (this.InstanceResourceState == ResourceState.LoadingQueued)
+			{
+				DeferredState					state = m_instanceHelper;
+				if (state.HasPendingWork)
+				{
+					if (!this.isPlayTime(schd) && !schd.isStartTrigger)
+					{
+						return base.isResourceReady(schd);
+					}
+					return false;
+				}
+
+				if (state.Error != null)
+				{
+					releaseDeferred(state);
+					OnClearInstanceResource();
+					throw state.Error;
+				}
+
+				m_player = state.Player;
+				m_renderingVertex = state.VertexBuffer;
+				m_dynTexture = state.DynamicFrame;
+				m_dxvaTextureRGB = state.OutputTarget;
+				m_planeYV = state.YvTextures;
+				m_planeNV = state.NvTextures;
+				m_lastFieldYTexture = state.FieldTextureA;
+				m_lastFieldUVTexture = state.FieldTextureB;
+				m_grabInfo = state.MediaInfo;
+				m_instanceHelper = null;
+				this.InstanceResourceState = ResourceState.LoadedEnable;
+			}
+
+			return base.isResourceReady(schd);
+		}
+
+		/// <summary>
 		/// Only valid while resources are LoadedEnable, because m_player is used without a null
 		/// check.
 		/// </summary>
