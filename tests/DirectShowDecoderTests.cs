@@ -90,12 +90,8 @@ public class DirectShowDecoderTests
 		File.Delete(path);
 		source.OnCreateInstanceResource(Host.Schedule(), new AudioSetting());
 		Exception error = null;
-		while (error == null)
-		{
-			try { source.isResourceReady(Host.Schedule()); }
-			catch (NotSupportedFileException e) { error = e; }
-			Thread.Sleep(5);
-		}
+		Assert.True(SpinWait.SpinUntil(() => (error = Record.Exception(() => source.isResourceReady(Host.Schedule()))) != null, 10000));
+		Assert.IsType<NotSupportedFileException>(error);
 		Assert.Contains(path, error.Message);
 		Assert.Equal(ResourceState.Unloaded, source.InstanceResourceState);
 	}

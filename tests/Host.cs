@@ -41,8 +41,7 @@ static class Host
 		element.isInterlacedOutput = interlacedOutput;
 		element.initMediaInfo(true);
 		element.OnCreateInstanceResource(Schedule(), new AudioSetting());
-		while (!element.isResourceReady(Schedule()))
-			Thread.Sleep(5);
+		Assert.True(SpinWait.SpinUntil(() => element.isResourceReady(Schedule()), 10000));
 		return element;
 	}
 
