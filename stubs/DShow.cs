@@ -134,10 +134,13 @@ namespace melvimex
 				string id = ascii(pos);
 				int size = int32(pos + 4), body = pos + 8;
 				if (id == "LIST") walk(body + 4, Math.Min(body + size, end));
-				else if (id == "strh") streamType = ascii(body);
-				if (id == "strh" && streamType == "vids")
+				else if (id == "strh")
 				{
-					videoScale = int32(body + 20); videoRate = int32(body + 24); videoLength = int32(body + 32);
+					streamType = ascii(body);
+					if (streamType == "vids")
+					{
+						videoScale = int32(body + 20); videoRate = int32(body + 24); videoLength = int32(body + 32);
+					}
 				}
 				else if (id == "strf" && streamType == "vids")
 				{

@@ -84,7 +84,6 @@ namespace melvimex
 
 	public abstract class ParticleEffectElement : EffectElement
 	{
-		ParticleEffectElementResource particleResource;
 		Vertex particleVertex;
 
 		protected void initialize(bool withMask) { }
@@ -98,10 +97,7 @@ namespace melvimex
 
 		protected void createParticleEffectPluginResource(ParticleEffectElementResource res) { }
 
-		protected void setParticleEffectPluginResource(ParticleEffectElementResource res, bool withMask)
-		{
-			particleResource = res;
-		}
+		protected void setParticleEffectPluginResource(ParticleEffectElementResource res, bool withMask) { }
 
 		/// <summary>Draws the element's particles over the input (or alone, with no input) into the output.</summary>
 		protected void procAndRender(Texture input, TargetTexture output, DrawSchedule info, DrawArg.DestColorOp op, bool withInput)
