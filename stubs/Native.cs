@@ -1,5 +1,6 @@
-// Stand-in for the native helpers that the plug-ins call: the heap, the screen device context and
-// its selected GDI object, and a pixel buffer laid out as the native vector is. Not the real GDI.
+// Stand-in for the native helpers that the plug-ins call: the heap, the screen device context, its
+// selected GDI object and the deletion of one, and a pixel buffer laid out as the native vector is.
+// Not the real GDI.
 using System;
 using System.Runtime.InteropServices;
 
@@ -50,6 +51,15 @@ namespace melvimex
 			void* old = (void*)hdc->selected;
 			hdc->selected = (IntPtr)obj;
 			return old;
+		}
+
+		/// <summary>
+		/// Deletes a GDI object; as in GDI, one still selected into the context is refused. Under
+		/// Mono a Font's HFONT is the Font's own handle, freed with the Font, so nothing is freed here.
+		/// </summary>
+		public static bool DeleteObject(void* obj)
+		{
+			return screen == null || screen->selected != (IntPtr)obj;
 		}
 
 		/// <summary>Resizes the buffer to size bytes, new bytes set to fill.</summary>

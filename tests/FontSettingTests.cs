@@ -26,16 +26,22 @@ public class FontSettingTests
 	}
 
 	[Fact]
-	public void AssignmentCarriesTheSize()
+	public unsafe void AssignmentCarriesTheSizeButNotTheSelection()
 	{
 		using (FontSetting small = new FontSetting())
 		using (FontSetting large = new FontSetting())
 		{
+			DeviceContext* screen = Module1.fh(0);
+			IntPtr before = screen->selected;
 			small.Set("DejaVu Sans", 10);
 			large.Set("DejaVu Sans", 30);
+			large.Begin();
 			small.op_Assign(large);
 			Assert.Equal(30, small.GetSize());
 			Assert.True(small.op_Equality(large));
+			Assert.False(small.End());
+			Assert.True(large.End());
+			Assert.Equal(before, screen->selected);
 		}
 	}
 }

@@ -67,8 +67,8 @@ namespace melvimex {
 
             hdc = Module1.fh(0);
 
-            // Each Begin creates a new HFONT from the Font. End puts the old one back but does not
-            // delete the new one.
+            // Each Begin creates a new HFONT from the Font. End puts the old one back and deletes
+            // the new one.
             IntPtr new_font = font.ToHfont();
             old_font = (FontHandle*)Module1.fh(hdc, new_font.ToPointer());
             is_begin = true;
@@ -80,10 +80,11 @@ namespace melvimex {
         // フォントは削除しない（SetFontで新しいのに切り替えてしまう）
         public unsafe bool End() {
             // End does nothing unless Begin succeeded, and clears is_begin so that IsValid reports
-            // false and a second End selects nothing.
+            // false and a second End selects nothing. It deletes the HFONT that Begin made; the
+            // Font itself stays until Set or Dispose.
             if (!is_begin) { return false; }
 
-            Module1.fh(hdc, (void*)old_font);
+            Module1.DeleteObject(Module1.fh(hdc, (void*)old_font));
             is_begin = false;
 
             return true;
@@ -107,11 +108,12 @@ namespace melvimex {
 
         // コピー代入演算子
         public virtual unsafe FontSetting op_Assign(FontSetting f_) {
-            // The device context and the saved font handle are shared with f_, not duplicated.
+            // The clone is selected into no device context, so the copy is not begun: only f_'s
+            // End puts back the font that f_'s Begin replaced.
             this.font = (System.Drawing.Font)f_.font.Clone();
             this.name = f_.name;
             this.size = f_.size;
-            this.is_begin = f_.is_begin;
+            this.is_begin = false;
             this.hdc = f_.hdc;
             this.old_font = f_.old_font;
             return this;
@@ -132,6 +134,10 @@ namespace melvimex {
             if (disposing) {
                 Module1.fd(d3d_bitmap);
                 Module1.fd(glyph_bitmap);
+                if (null != font) {
+                    font.Dispose();
+                    font = null;
+                }
             } else {
                 this.release();
             }
