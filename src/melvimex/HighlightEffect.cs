@@ -167,39 +167,44 @@ namespace melvimex {
             // The task re-reads mNextSchedule about every 33 ms. It prepares under the lock but
             // draws outside it, and drawStroke takes the lock only around the texture swap and
             // upload.
-            while (!effect.mAbortClairvoyantTask) {
-                bool updated = false;
-                effect.lockResource();
-                try {
-                    if (effect.mNextSchedule != null && effect.SourceElement != null) {
-                        updated = effect.prepareStrokeCollection(effect.mNextSchedule);
-                    }
-                } finally {
-                    effect.unlockResource();
-                }
-                try {
-                    if (updated) {
-                        effect.drawStroke(false);
-                        effect.mFirstDraw = true;
-                    }
-                } catch (ThreadInterruptedException) {
-                    break;
-                } catch (Exception ex) {
-                    Debug.DebugAssert(false);
+            try {
+                while (!effect.mAbortClairvoyantTask) {
+                    bool updated = false;
                     effect.lockResource();
                     try {
-                        // The error is stored, not thrown, and the next onPreDraw rethrows it on
-                        // the caller's thread.
-                        effect.mClairvoyantTaskException = ex;
+                        if (effect.mNextSchedule != null && effect.SourceElement != null) {
+                            updated = effect.prepareStrokeCollection(effect.mNextSchedule);
+                        }
                     } finally {
                         effect.unlockResource();
                     }
+                    try {
+                        if (updated) {
+                            effect.drawStroke(false);
+                            effect.mFirstDraw = true;
+                        }
+                    } catch (ThreadInterruptedException) {
+                        break;
+                    } catch (Exception ex) {
+                        Debug.DebugAssert(false);
+                        effect.lockResource();
+                        try {
+                            // The error is stored, not thrown, and the next onPreDraw rethrows it on
+                            // the caller's thread.
+                            effect.mClairvoyantTaskException = ex;
+                        } finally {
+                            effect.unlockResource();
+                        }
+                    }
+                    try {
+                        Thread.Sleep(33);
+                    } catch (ThreadInterruptedException) {
+                        break;
+                    }
                 }
-                try {
-                    Thread.Sleep(33);
-                } catch (ThreadInterruptedException) {
-                    break;
-                }
+            } catch (ThreadInterruptedException) {
+                // cancelClairvoyantTask's Interrupt may land in any wait of the loop, the lock's
+                // included: the task ends.
             }
         }
 
@@ -261,6 +266,7 @@ namespace melvimex {
                 // The texture is recreated only when the size changes, under the lock shared with
                 // OnDraw, so a frame never blends a half-replaced texture.
                 if (buffer == null || buffer.Width != scaledWidth || buffer.Height != scaledHeight) {
+                    if (buffer != null) buffer.Dispose();
                     mDrawTexture = new DynamicTexture(scaledWidth, scaledHeight, ColorFmt.ARGB32);
                 }
             } finally {
@@ -487,6 +493,7 @@ namespace melvimex {
                 // XaMLデータをロードする
                 var r = new System.IO.StreamReader(assembly.GetManifestResourceStream("DigitalInk.xaml"), Encoding.UTF8);
                 var elm = (FrameworkElement)System.Windows.Markup.XamlReader.Load(r.BaseStream);
+                r.Dispose();
                 var image = (Image)elm.FindName("image");
                 if (image != null) {
                     var bitmap = BitmapFrame.Create(assembly.GetManifestResourceStream("deccopen.png"));

@@ -338,6 +338,7 @@ namespace melvimex
 			    // renaming either file breaks icon creation.
 			    System.IO.StreamReader xmlStream = new System.IO.StreamReader (asm.GetManifestResourceStream("MonoChrome.xaml"), System.Text.Encoding.UTF8);
 			    tree = (FrameworkElement)System.Windows.Markup.XamlReader.Load (xmlStream.BaseStream);
+			    xmlStream.Dispose ();
 
 				System.Windows.Controls.Image image = (System.Windows.Controls.Image)tree.FindName ("image");
 				// The bitmap is attached only when the markup holds an element named image;

@@ -102,7 +102,9 @@ namespace melvimex
 
 				// The icon layout comes from the embedded XAML resource. The PNG is loaded only
 				// when the layout has an element named "image".
-				FrameworkElement			IconPanel = (FrameworkElement)XamlReader.Load(new StreamReader(assembly.GetManifestResourceStream("Particle.xaml"),Encoding.UTF8).BaseStream);
+				StreamReader				IconReader = new StreamReader(assembly.GetManifestResourceStream("Particle.xaml"),Encoding.UTF8);
+				FrameworkElement			IconPanel = (FrameworkElement)XamlReader.Load(IconReader.BaseStream);
+				IconReader.Dispose();
 
 				Image						thumbImage = (Image)IconPanel.FindName("image");
 				if (thumbImage != null)
