@@ -106,8 +106,10 @@ namespace melvimex
 		
 		public sealed override void SetUpInterfaceToDevices()
 		{
-			// Setup subscribes every capture event and marks the resource LoadedEnable.
-			// ShutDownInterfaceToDevices unsubscribes the same five handlers.
+			// Setup shuts down a capture object made before, then subscribes every capture event
+			// and marks the resource LoadedEnable. ShutDownInterfaceToDevices unsubscribes the
+			// same five handlers.
+			ShutDownInterfaceToDevices();
 			m_capture = new DShowCapture();
 
 			m_capture.OnAnalyzed += OnAnalyzedGrabInfo;

@@ -101,8 +101,14 @@ namespace melvimex
 			}
 			catch ( CreateResourceAbortException exp ) {
 				Debug.Print( "(dispose)create resource thread exception : " + exp.Message );
-				// On cancel, partial results are dropped so the owner never takes them.
+				// On cancel, partial results are released and dropped so the owner never takes them.
+				foreach ( var tex in job.textures ) {
+					tex.Dispose();
+				}
 				job.textures.Clear();
+				if ( job.vertex != null ) {
+					job.vertex.Dispose();
+				}
 				job.vertex = null;
 				job.error = exp;
 				job.succeeded = false;
